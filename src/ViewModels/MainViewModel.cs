@@ -325,9 +325,10 @@ public sealed class MainViewModel : ObservableObject
         // asking.
         if (Confirm?.Invoke("レイアウト「" + CurrentLayoutName + "」を削除しますか？") == false) return;
         LayoutStore.Delete(CurrentLayoutName);
-        // The deleted name remains current, so the command's CanExecute becomes false once the
-        // list reloads.
+        // The deleted name remains current, so the command's CanExecute turns false once the list
+        // reloads; the button learns of it only through CanExecuteChanged.
         ReloadLayoutList();
+        DeleteLayoutCommand.RaiseCanExecuteChanged();
     }
 
     /// <summary>保存ボタン押下を知らせる。</summary>

@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace ExplorerGrid;
+
+public partial class App : Application
+{
+}
