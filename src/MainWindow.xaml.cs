@@ -1,9 +1,12 @@
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using System.Windows.Input;
+using System.Windows.Interop;
 using System.Windows.Media;
 using ExplorerGrid.Models;
+using ExplorerGrid.Services;
 using ExplorerGrid.ViewModels;
 using Microsoft.Win32;
 
@@ -16,6 +19,7 @@ public partial class MainWindow : Window
     private readonly MainViewModel _vm;
     private readonly List<ListView> _lists = new();
     private readonly Dictionary<GridViewColumn, string> _columnKeys = new();
+    private readonly ShellContextMenu _shellMenu = new();
     private Point? _dragStart;
 
     public MainWindow()
@@ -111,34 +115,111 @@ public partial class MainWindow : Window
         header.Children.Add(close);
         header.Children.Add(new TextBlock { Text = pane.Title, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(6, 0, 0, 0) });
         header.MouseLeftButtonDown += (_, e) => _dragStart = e.GetPosition(this);
-        header.MouseMove += (_, e) => DragPane(header, pane, e);
+        // A press that began on the close button never set the start point, so it starts no drag.
+        header.MouseMove += (_, e) =>
+        {
+            if (DragBegins(e))
+                DragDrop.DoDragDrop(header, new DataObject(PaneFormat, pane), DragDropEffects.Move);
+        };
         DockPanel.SetDock(header, Dock.Top);
 
         var list = new ListView { SelectionMode = SelectionMode.Extended, View = BuildView() };
         list.SetBinding(ItemsControl.ItemsSourceProperty, nameof(PaneViewModel.Items));
+        // Only a press on an item may start a file drag, not one on a header or the scroll bar.
+        list.PreviewMouseLeftButtonDown += (_, e) => _dragStart = Ancestor<ListViewItem>(e.OriginalSource) != null ? e.GetPosition(this) : null;
+        list.MouseMove += (_, e) =>
+        {
+            if (DragBegins(e) && SelectedPaths(list) is { Count: > 0 } paths)
+                DragDrop.DoDragDrop(list, new DataObject(DataFormats.FileDrop, paths.ToArray()), DragDropEffects.Copy | DragDropEffects.Move);
+        };
+        list.KeyDown += (_, e) => OnListKey(list, e);
+        list.MouseRightButtonUp += (_, e) => ShowShellMenu(list, pane, e);
         _lists.Add(list);
 
         var root = new DockPanel { DataContext = pane, AllowDrop = true };
         root.Children.Add(header);
         root.Children.Add(list);
-        root.Drop += (_, e) =>
+        root.DragOver += (_, e) =>
+        {
+            if (!e.Data.GetDataPresent(DataFormats.FileDrop)) return;
+            // Only a folder pane has a place to put files.
+            e.Effects = pane.Source.Kind != PaneSourceKind.Path ? DragDropEffects.None
+                : (e.KeyStates & DragDropKeyStates.ShiftKey) != 0 ? DragDropEffects.Move : DragDropEffects.Copy;
+            e.Handled = true;
+        };
+        root.Drop += async (_, e) =>
         {
             if (e.Data.GetData(PaneFormat) is PaneViewModel from)
                 _vm.MovePane(_vm.Panes.IndexOf(from), _vm.Panes.IndexOf(pane));
+            else if (pane.Source.Kind == PaneSourceKind.Path && e.Data.GetData(DataFormats.FileDrop) is string[] paths)
+            {
+                bool move = (e.KeyStates & DragDropKeyStates.ShiftKey) != 0;
+                if (await FileOpsService.CopyOrMoveAsync(paths, pane.Source.Path!, move, Hwnd))
+                    _vm.RefreshAll();
+            }
         };
         return new Border { BorderBrush = Brushes.Silver, BorderThickness = new Thickness(1), Child = root };
     }
 
-    private void DragPane(FrameworkElement header, PaneViewModel pane, MouseEventArgs e)
+    /// <summary>左ボタンを押したまま、ドラッグとみなす距離まで動いたら true。</summary>
+    private bool DragBegins(MouseEventArgs e)
     {
-        // A press that began on the close button never set the start point, so it starts no drag.
-        if (e.LeftButton != MouseButtonState.Pressed) { _dragStart = null; return; }
-        if (_dragStart is not Point start) return;
+        if (e.LeftButton != MouseButtonState.Pressed) { _dragStart = null; return false; }
+        if (_dragStart is not Point start) return false;
         var delta = e.GetPosition(this) - start;
         if (Math.Abs(delta.X) < SystemParameters.MinimumHorizontalDragDistance
-            && Math.Abs(delta.Y) < SystemParameters.MinimumVerticalDragDistance) return;
+            && Math.Abs(delta.Y) < SystemParameters.MinimumVerticalDragDistance) return false;
         _dragStart = null;
-        DragDrop.DoDragDrop(header, new DataObject(PaneFormat, pane), DragDropEffects.Move);
+        return true;
+    }
+
+    // ---- ファイル操作とシェルのメニュー ----
+
+    private nint Hwnd => new WindowInteropHelper(this).Handle;
+
+    private static List<string> SelectedPaths(ListView list)
+        => list.SelectedItems.Cast<FileItem>().Select(i => i.FullPath).ToList();
+
+    private void OnListKey(ListView list, KeyEventArgs e)
+    {
+        var paths = SelectedPaths(list);
+        if (e.Key == Key.F2 && paths.Count == 1 && list.SelectedItem is FileItem item)
+        {
+            var dialog = new InputDialog("名前の変更", "新しい名前:", item.Name) { Owner = this };
+            if (dialog.ShowDialog() == true && FileOpsService.Rename(item.FullPath, dialog.InputText, Hwnd))
+                _vm.RefreshAll();
+        }
+        else if (e.Key == Key.Delete && paths.Count > 0)
+        {
+            // Del sends the items to the recycle bin; Shift+Del deletes them for good.
+            if (FileOpsService.Delete(paths, Keyboard.Modifiers.HasFlag(ModifierKeys.Shift), Hwnd))
+                _vm.RefreshAll();
+        }
+        else return;
+        e.Handled = true;
+    }
+
+    private void ShowShellMenu(ListView list, PaneViewModel pane, MouseButtonEventArgs e)
+    {
+        // The column header keeps its menu of columns, and the scroll bar its own.
+        if (Ancestor<GridViewColumnHeader>(e.OriginalSource) != null || Ancestor<ScrollBar>(e.OriginalSource) != null) return;
+        if (PresentationSource.FromVisual(this) is not HwndSource source) return;
+        var at = list.PointToScreen(e.GetPosition(list));
+        bool extended = Keyboard.Modifiers.HasFlag(ModifierKeys.Shift);
+        if (Ancestor<ListViewItem>(e.OriginalSource) != null)
+            _shellMenu.ShowForItems(SelectedPaths(list), source, (int)at.X, (int)at.Y, extended);
+        else if (pane.Source.Kind == PaneSourceKind.Path)
+            _shellMenu.ShowForBackground(pane.Source.Path!, source, (int)at.X, (int)at.Y, extended);
+        else return;
+        e.Handled = true;
+    }
+
+    private static T? Ancestor<T>(object source) where T : DependencyObject
+    {
+        // Text runs are not visuals, so their parent is found in the logical tree.
+        for (var d = source as DependencyObject; d != null; d = d is Visual ? VisualTreeHelper.GetParent(d) : LogicalTreeHelper.GetParent(d))
+            if (d is T found) return found;
+        return null;
     }
 
     // ---- 詳細表示の列 ----
