@@ -21,6 +21,7 @@ public partial class MainWindow : Window
     private readonly Dictionary<GridViewColumn, string> _columnKeys = new();
     private readonly ShellContextMenu _shellMenu = new();
     private Point? _dragStart;
+    private ListViewItem? _heldItem;
 
     public MainWindow()
     {
@@ -126,7 +127,21 @@ public partial class MainWindow : Window
         var list = new ListView { SelectionMode = SelectionMode.Extended, View = BuildView() };
         list.SetBinding(ItemsControl.ItemsSourceProperty, nameof(PaneViewModel.Items));
         // Only a press on an item may start a file drag, not one on a header or the scroll bar.
-        list.PreviewMouseLeftButtonDown += (_, e) => _dragStart = Ancestor<ListViewItem>(e.OriginalSource) != null ? e.GetPosition(this) : null;
+        list.PreviewMouseLeftButtonDown += (_, e) =>
+        {
+            var item = Ancestor<ListViewItem>(e.OriginalSource);
+            _dragStart = item != null ? e.GetPosition(this) : null;
+            // The list would reduce the selection to the pressed item, so a plain press on a selected
+            // item is held back until the button comes up without a drag.
+            _heldItem = item is { IsSelected: true } && Keyboard.Modifiers == ModifierKeys.None ? item : null;
+            e.Handled = _heldItem != null;
+        };
+        list.PreviewMouseLeftButtonUp += (_, _) =>
+        {
+            if (_heldItem == null || _dragStart == null) return;
+            list.SelectedItem = _heldItem.DataContext;
+            _heldItem.Focus();
+        };
         list.MouseMove += (_, e) =>
         {
             if (DragBegins(e) && SelectedPaths(list) is { Count: > 0 } paths)
