@@ -11,6 +11,7 @@ public sealed class PaneViewModel : ObservableObject, IDisposable
     private readonly SynchronizationContext _context;
     private readonly FileSystemWatcher? _watcher;
     private IReadOnlyList<FileItem> _items = Array.Empty<FileItem>();
+    private int _reloadPending;
 
     public PaneViewModel(PaneSource source, string? title)
     {
@@ -48,7 +49,13 @@ public sealed class PaneViewModel : ObservableObject, IDisposable
 
     public void Dispose() => _watcher?.Dispose();
 
-    private void OnChanged(object sender, FileSystemEventArgs e) => _context.Post(_ => Reload(), null);
+    private void OnChanged(object sender, FileSystemEventArgs e)
+    {
+        // A burst of events (copying many files) queues one reload, not one per event; the flag is
+        // cleared before reading so a change during the reload queues another.
+        if (Interlocked.Exchange(ref _reloadPending, 1) == 0)
+            _context.Post(_ => { Volatile.Write(ref _reloadPending, 0); Reload(); }, null);
+    }
 
     private static string DefaultTitle(PaneSource source) => source.Kind switch
     {
