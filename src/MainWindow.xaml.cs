@@ -197,14 +197,13 @@ public partial class MainWindow : Window
 
     private void OnListKey(ListView list, KeyEventArgs e)
     {
-        var paths = SelectedPaths(list);
-        if (e.Key == Key.F2 && paths.Count == 1 && list.SelectedItem is FileItem item)
+        if (e.Key == Key.F2 && list.SelectedItems.Count == 1 && list.SelectedItem is FileItem item)
         {
             var dialog = new InputDialog("名前の変更", "新しい名前:", item.Name) { Owner = this };
             if (dialog.ShowDialog() == true && FileOpsService.Rename(item.FullPath, dialog.InputText, Hwnd))
                 _vm.RefreshAll();
         }
-        else if (e.Key == Key.Delete && paths.Count > 0)
+        else if (e.Key == Key.Delete && SelectedPaths(list) is { Count: > 0 } paths)
         {
             // Del sends the items to the recycle bin; Shift+Del deletes them for good.
             if (FileOpsService.Delete(paths, Keyboard.Modifiers.HasFlag(ModifierKeys.Shift), Hwnd))
@@ -269,11 +268,13 @@ public partial class MainWindow : Window
         return menu;
     }
 
+    private const string DateFormat = "yyyy/MM/dd HH:mm";
+
     private static Binding CellBinding(string key) => key switch
     {
-        "modified" => new Binding(nameof(FileItem.Modified)) { StringFormat = "yyyy/MM/dd HH:mm" },
-        "created" => new Binding(nameof(FileItem.Created)) { StringFormat = "yyyy/MM/dd HH:mm" },
-        "accessed" => new Binding(nameof(FileItem.Accessed)) { StringFormat = "yyyy/MM/dd HH:mm" },
+        "modified" => new Binding(nameof(FileItem.Modified)) { StringFormat = DateFormat },
+        "created" => new Binding(nameof(FileItem.Created)) { StringFormat = DateFormat },
+        "accessed" => new Binding(nameof(FileItem.Accessed)) { StringFormat = DateFormat },
         "size" => new Binding(nameof(FileItem.Size)) { StringFormat = "N0" },
         _ => new Binding(nameof(FileItem.Name)),
     };
