@@ -226,7 +226,8 @@ public sealed class ShellContextMenu
 
     // ---------------------------------------------------------------- COM
 
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    // The plain (non-EX) invoke info holds LPCSTR fields, so its strings are marshaled as ANSI.
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi)]
     private struct CMINVOKECOMMANDINFO
     {
         public int cbSize;
