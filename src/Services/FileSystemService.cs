@@ -127,7 +127,7 @@ public static class FileSystemService
             shell = Activator.CreateInstance(shellType);
             // NameSpace takes a path string or a shell: moniker; it yields null when the target
             // cannot be opened, and that is treated as an empty listing rather than an error.
-            dynamic folder = ((dynamic)shell).NameSpace(nameSpace!);
+            dynamic folder = ((dynamic)shell).NameSpace(nameSpace);
             if (folder == null) return result;
 
             dynamic items = folder.Items();

@@ -86,7 +86,7 @@ public sealed class ShellContextMenu
         }
         finally
         {
-            if (parentFolder != null && Marshal.IsComObject(parentFolder!))
+            if (parentFolder != null && Marshal.IsComObject(parentFolder))
                 Marshal.ReleaseComObject(parentFolder);
             foreach (var pidl in absolutePidls) Marshal.FreeCoTaskMem(pidl);
         }
@@ -133,9 +133,9 @@ public sealed class ShellContextMenu
         }
         finally
         {
-            if (dirFolder != null && Marshal.IsComObject(dirFolder!))
+            if (dirFolder != null && Marshal.IsComObject(dirFolder))
                 Marshal.ReleaseComObject(dirFolder);
-            if (desktop != null && Marshal.IsComObject(desktop!))
+            if (desktop != null && Marshal.IsComObject(desktop))
                 Marshal.ReleaseComObject(desktop);
             // dirPidl is freed on every path out, including early returns inside the try.
             Marshal.FreeCoTaskMem(dirPidl);

@@ -154,7 +154,7 @@ public sealed class MainViewModel : ObservableObject
             // Picking the layout that is already current does not reload it, and clearing the
             // selection loads nothing.
             if (SetProperty(ref _selectedLayoutName, value) && !string.IsNullOrEmpty(value) && value != CurrentLayoutName)
-                LoadLayout(value!);
+                LoadLayout(value);
         }
     }
 
